@@ -116,12 +116,12 @@ namespace modServiceC
                 if (lList != null)
                     lList.Clear();
 
-                if (!File.Exists(cDir + "tasks.mod_"))
+                if (!File.Exists(Path.Combine(cDir, "tasks.mod_")))
                 {
-                    File.WriteAllText(cDir + "tasks.mod_", "[Path];[Args];[1->Interval];[06:00:00->Time Interval]" + Environment.NewLine + "[Path];[Args];[2->SpecificTimes];[06:00:00,12:00:00,18:00:00->SpecificTimes]" + Environment.NewLine);
+                    File.WriteAllText(Path.Combine(cDir, "tasks.mod_"), "[Path];[Args];[1->Interval];[06:00:00->Time Interval]" + Environment.NewLine + "[Path];[Args];[2->SpecificTimes];[06:00:00,12:00:00,18:00:00->SpecificTimes]" + Environment.NewLine);
                 }
 
-                using (StreamReader sr = new StreamReader(cDir + "tasks.mod_"))
+                using (StreamReader sr = new StreamReader(Path.Combine(cDir, "tasks.mod_")))
                 {
                     while (!sr.EndOfStream)
                     {
@@ -247,10 +247,10 @@ namespace modServiceC
             try
             {
                 var nowDate = DateTime.Now;
-                File.AppendAllText(AppDomain.CurrentDomain.BaseDirectory + "log.mod_" + nowDate.ToString("MM"), DateTime.Now.ToString() + "\t" + s + Environment.NewLine);
+                File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log.mod_" + nowDate.ToString("MM")), DateTime.Now.ToString() + "\t" + s + Environment.NewLine);
                 if (logCounter == 1440)
                     for (int i = 1; i < nowDate.Month - 1; i++) // Does not clear current month and previous one.
-                        File.Delete(AppDomain.CurrentDomain.BaseDirectory + "log.mod_" + i.ToString("d2"));
+                        File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log.mod_" + i.ToString("d2")));
             }
             catch(Exception) { }
         }
