@@ -29,21 +29,26 @@ namespace modServiceC.Tests
                 File.WriteAllText(Path.Combine(Dir, "tasks.mod_"), tasks.Replace("SCRIPT", Script));
         }
         public string LogFile { get { return Path.Combine(Dir, "log.mod_" + DateTime.Now.ToString("MM")); } }
-        public string Log { get { return File.Exists(LogFile) ? File.ReadAllText(LogFile) : ""; } }
-        public string Runs { get { return File.Exists(Path.Combine(Dir, "runs.txt")) ? File.ReadAllText(Path.Combine(Dir, "runs.txt")) : ""; } }
+        public string Log { get { return Read(LogFile); } }
+        public string Runs { get { return Read(Path.Combine(Dir, "runs.txt")); } }
+        string Lock { get { return Path.Combine(Dir, "svc.lock"); } }
 
         public void Start()
         {
-            proc = new Process { StartInfo = new ProcessStartInfo("mono-service", "--no-daemon -d:" + Dir + " -l:" + Dir + "/svc.lock " + typeof(modService).Assembly.Location) { UseShellExecute = false, RedirectStandardOutput = true } };
+            proc = new Process { StartInfo = new ProcessStartInfo("mono-service", "--no-daemon -d:" + Dir + " -l:" + Lock + " " + typeof(modService).Assembly.Location) { UseShellExecute = false, RedirectStandardOutput = true } };
             proc.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
             proc.Start();
             proc.BeginOutputReadLine();
-            WaitFor(() => Log.Contains("Started.") && File.Exists(Path.Combine(Dir, "svc.lock")));
+            WaitFor(() => Log.Contains("Started.") && File.Exists(Lock));
         }
         public void Stop()
         {
-            Process.Start("kill", File.ReadAllText(Path.Combine(Dir, "svc.lock")).Trim()).WaitForExit();
+            Process.Start("kill", File.ReadAllText(Lock).Trim()).WaitForExit();
             Assert.True(proc.WaitForExit(60000), "the service did not end");
+        }
+        static string Read(string path)
+        {
+            return File.Exists(path) ? File.ReadAllText(path) : "";
         }
         public static void WaitFor(Func<bool> done)
         {
@@ -115,9 +120,8 @@ namespace modServiceC.Tests
             var run = new ServiceRun("job.bat;one two;1;01:00:00\nreport.p;-param {DATETIMENOW(yyyyMMdd)};2;23:59:59\n");
             run.Start();
             string expected = "prowin32.exe -p report.p -param " + DateTime.Now.ToString("yyyyMMdd");
-            ServiceRun.WaitFor(() => { lock (run.Output) return run.Output.ToString().Contains(expected); });
+            ServiceRun.WaitFor(() => { lock (run.Output) return run.Output.ToString().Contains(expected) && run.Output.ToString().Contains("cmd.exe job.bat one two"); });
             run.Stop();
-            Assert.Contains("cmd.exe job.bat one two", run.Output.ToString());
         }
 
         [Fact]
