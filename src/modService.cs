@@ -88,14 +88,21 @@ namespace modServiceC
 
         private void runMe(myTask source)
         {
-            var foo = Process.Start(new ProcessStartInfo { Arguments = SetArgInlineParameters(source.myArgs), FileName = source.myPath, CreateNoWindow = true, UseShellExecute = true });
-            if (foo == null)
+            try
             {
-                wlog("     Error while starting event on Process.Start");
-                return;
+                var foo = Process.Start(new ProcessStartInfo { Arguments = SetArgInlineParameters(source.myArgs), FileName = source.myPath, CreateNoWindow = true, UseShellExecute = true });
+                if (foo == null)
+                {
+                    wlog("     Error while starting event on Process.Start");
+                    return;
+                }
+                source.myProcId = foo.Id;
+                source.myLast = DateTime.Now;
             }
-            source.myProcId = foo.Id;
-            source.myLast = DateTime.Now;
+            catch (Exception e)
+            {
+                wlog("     Error while starting event on Process.Start: " + e.Message);
+            }
         }
         private string SetArgInlineParameters(string args)
         {

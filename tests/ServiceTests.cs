@@ -92,9 +92,9 @@ namespace modServiceC.Tests
         [Fact]
         public void Job3_IntervalTaskRunsAtTheFirstTickThenWhenItsIntervalHasPassed()
         {
-            var run = new ServiceRun("SCRIPT;short;1;00:00:02\nSCRIPT;long;1;01:00:00\n");
+            var run = new ServiceRun("SCRIPT;short;1;00:00:02\nSCRIPT;long;1;01:00:00\n/nonexistent/program;x;1;01:00:00\n");
             run.Start();
-            ServiceRun.WaitFor(() => ServiceRun.Count(run.Runs, "short") >= 2);
+            ServiceRun.WaitFor(() => ServiceRun.Count(run.Runs, "short") >= 2 && run.Log.Contains("Error while starting event on Process.Start: "));
             run.Stop();
             Assert.Contains("Task started0: " + run.Script + " short", run.Log);
             Assert.Contains("Task started1: " + run.Script + " short", run.Log);
