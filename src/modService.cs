@@ -201,7 +201,7 @@ namespace modServiceC
         private string getArgs(string s1, string s2)
         {
             if (s1.EndsWith(".bat"))
-                return s1 + " " + s2;
+                return "/c " + s1 + " " + s2;
             else if (s1.EndsWith(".p"))
                 return "-p " + s1 + " " + s2;
             else

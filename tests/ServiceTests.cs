@@ -120,7 +120,7 @@ namespace modServiceC.Tests
             var run = new ServiceRun("job.bat;one two;1;01:00:00\nreport.p;-param {DATETIMENOW(yyyyMMdd)};2;23:59:59\n");
             run.Start();
             string expected = "prowin32.exe -p report.p -param " + DateTime.Now.ToString("yyyyMMdd");
-            ServiceRun.WaitFor(() => { lock (run.Output) return run.Output.ToString().Contains(expected) && run.Output.ToString().Contains("cmd.exe job.bat one two"); });
+            ServiceRun.WaitFor(() => { lock (run.Output) return run.Output.ToString().Contains(expected) && run.Output.ToString().Contains("cmd.exe /c job.bat one two"); });
             run.Stop();
         }
 
