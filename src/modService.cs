@@ -176,17 +176,17 @@ namespace modServiceC
             var yearCount = format.AsQueryable().Count(x => x == 'y');
             var yearSw = new string('y', yearCount);
             if (yearCount > 0)
-                format = format.Replace(yearSw, input.ToString(yearSw));
+                format = format.Replace(yearSw, input.ToString(yearCount == 1 ? "%y" : yearSw));
             if (monthCount > 0)
-                format = format.Replace(monthSw_2, input.ToString(monthSw_2));
+                format = format.Replace(monthSw_2, input.ToString(monthCount == 1 ? "%M" : monthSw_2));
             if (dateCount > 0)
-                format = format.Replace(dateSw, input.ToString(dateSw));
+                format = format.Replace(dateSw, input.ToString(dateCount == 1 ? "%d" : dateSw));
             if (hourCount > 0)
-                format = format.Replace(hourSw, input.ToString(hourSw));
+                format = format.Replace(hourSw, input.ToString(hourCount == 1 ? "%H" : hourSw));
             if (minCount > 0)
-                format = format.Replace(minSw, input.ToString(minSw));
+                format = format.Replace(minSw, input.ToString(minCount == 1 ? "%m" : minSw));
             if (sCount > 0)
-                format = format.Replace(monthSw, input.ToString(monthSw));
+                format = format.Replace(monthSw, input.ToString(sCount == 1 ? "%s" : monthSw));
             return format;
         }
         private string getExecuter(string s)

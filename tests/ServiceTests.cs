@@ -133,6 +133,7 @@ namespace modServiceC.Tests
             run.Stop();
             Assert.Equal("a " + DateTime.Now.ToString("yyyyMMdd") + " b\n", run.Runs);
             Assert.Equal("2026-03-04_05.06.07", modService.ToDateTimeString(new DateTime(2026, 3, 4, 5, 6, 7), "yyyy-MM-dd_HH.mm.ss"));
+            Assert.Equal("4.3.26 5:6:7", modService.ToDateTimeString(new DateTime(2026, 3, 4, 5, 6, 7), "d.M.yy H:m:s"));
         }
 
         [Fact]
