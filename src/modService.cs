@@ -163,30 +163,30 @@ namespace modServiceC
         }
         public static String ToDateTimeString(DateTime input, string format)
         {
-            var sCount = format.AsQueryable().Count(x => x == 's');
-            var monthSw = new string('s', sCount);
-            var minCount = format.AsQueryable().Count(x => x == 'm');
+            var secCount = format.Count(x => x == 's');
+            var secSw = new string('s', secCount);
+            var minCount = format.Count(x => x == 'm');
             var minSw = new string('m', minCount);
-            var hourCount = format.AsQueryable().Count(x => x == 'H');
+            var hourCount = format.Count(x => x == 'H');
             var hourSw = new string('H', hourCount);
-            var dateCount = format.AsQueryable().Count(x => x == 'd');
+            var dateCount = format.Count(x => x == 'd');
             var dateSw = new string('d', dateCount);
-            var monthCount = format.AsQueryable().Count(x => x == 'M');
-            var monthSw_2 = new string('M', monthCount);
-            var yearCount = format.AsQueryable().Count(x => x == 'y');
+            var monthCount = format.Count(x => x == 'M');
+            var monthSw = new string('M', monthCount);
+            var yearCount = format.Count(x => x == 'y');
             var yearSw = new string('y', yearCount);
             if (yearCount > 0)
                 format = format.Replace(yearSw, input.ToString(yearCount == 1 ? "%y" : yearSw));
             if (monthCount > 0)
-                format = format.Replace(monthSw_2, input.ToString(monthCount == 1 ? "%M" : monthSw_2));
+                format = format.Replace(monthSw, input.ToString(monthCount == 1 ? "%M" : monthSw));
             if (dateCount > 0)
                 format = format.Replace(dateSw, input.ToString(dateCount == 1 ? "%d" : dateSw));
             if (hourCount > 0)
                 format = format.Replace(hourSw, input.ToString(hourCount == 1 ? "%H" : hourSw));
             if (minCount > 0)
                 format = format.Replace(minSw, input.ToString(minCount == 1 ? "%m" : minSw));
-            if (sCount > 0)
-                format = format.Replace(monthSw, input.ToString(sCount == 1 ? "%s" : monthSw));
+            if (secCount > 0)
+                format = format.Replace(secSw, input.ToString(secCount == 1 ? "%s" : secSw));
             return format;
         }
         private string getExecuter(string s)
