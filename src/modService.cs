@@ -65,7 +65,6 @@ namespace modServiceC
                     if (myTask.myLast.DayOfYear != DateTime.Now.DayOfYear)
                         myTask.myLast = DateTime.Today;
                     bool bProcessed = false;
-                    bProcessed = false;
                     foreach (TimeSpan fTime in myTask.myTime)
                     {
                         if (!bProcessed)
