@@ -89,13 +89,13 @@ namespace modServiceC
         {
             try
             {
-                var foo = Process.Start(new ProcessStartInfo { Arguments = SetArgInlineParameters(source.myArgs), FileName = source.myPath, CreateNoWindow = true, UseShellExecute = true });
-                if (foo == null)
+                var process = Process.Start(new ProcessStartInfo { Arguments = SetArgInlineParameters(source.myArgs), FileName = source.myPath, CreateNoWindow = true, UseShellExecute = true });
+                if (process == null)
                 {
                     wlog("     Error while starting event on Process.Start");
                     return;
                 }
-                source.myProcId = foo.Id;
+                source.myProcId = process.Id;
                 source.myLast = DateTime.Now;
             }
             catch (Exception e)
