@@ -33,7 +33,7 @@ namespace modServiceC
             loadTasks();
         }
 
-        private void timer_tick(object e, ElapsedEventArgs args)
+        private void timer_tick(object sender, ElapsedEventArgs e)
         {
             startMe();
         }
